@@ -188,8 +188,7 @@ namespace ApolloIMUpdate_PELTEFEN
                 // 3 attempts to send result just in case of failure - could be an issue with network
                 bool updateSuccess = false;
                 int retryCount = 3;
-                // At most 3 attempts. A 30 s pause follows every failed one, including the last,
-                // so three failures take about 90 s.
+                // At most 3 attempts, with a 30 s pause after each failed one but the last.
                 while (!updateSuccess && retryCount > 0)
                 {
                     // send webrequest
@@ -197,7 +196,7 @@ namespace ApolloIMUpdate_PELTEFEN
                     updateSuccess = gwr.Item1;
                     LoggingCol(gwr.Item2);
                     retryCount -= 1;
-                    if (!updateSuccess) System.Threading.Thread.Sleep(30000);
+                    if (!updateSuccess && retryCount > 0) System.Threading.Thread.Sleep(30000);
                 }
                 Logging("COMPLETE!", "Overall result = " + Result.ToString().Replace("True", "SUCCESS").Replace("False", "FAILED check log"), true, false);
                 this.Text = Application.ProductName + " - Update completed successfully!";
@@ -234,30 +233,25 @@ namespace ApolloIMUpdate_PELTEFEN
                 // The log file sits beside the executable. File errors are swallowed so logging
                 // never stops the update.
                 string logFilePath = Application.StartupPath + @"\ApolloIMUpdate.log";
-                // A new file gets the header and a plain entry. The ***FAILED*** tag and the
-                // errorMessages entry are written only when the file already exists.
+                // A new file gets the header first; every entry is then appended the same way.
                 if (!File.Exists(logFilePath))
                 {
                     // Create a file to write to.
                     using (StreamWriter sw = File.CreateText(logFilePath))
                     {
                         sw.WriteLine(DateTime.Now + " - Log started");
-                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
                 }
-                else
+                using (StreamWriter sw = File.AppendText(logFilePath))
                 {
-                    using (StreamWriter sw = File.AppendText(logFilePath))
+                    if (success == true)
                     {
-                        if (success == true)
-                        {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
-                        }
-                        else
-                        {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
-                            errorMessages += Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
-                        }
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
+                    }
+                    else
+                    {
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
+                        errorMessages += Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
                     }
                 }
             }
@@ -266,14 +260,13 @@ namespace ApolloIMUpdate_PELTEFEN
             // return this message to IM
             if (returnToDash == true)
             {
-                // A 201-character message is kept whole. A 250-character one becomes 200
-                // characters plus "...", 203 in all.
-                if (messageStr.Length > 201)
+                // A message of more than 200 characters becomes 200 characters plus "...".
+                if (messageStr.Length > 200)
                 {
                     messageStr = messageStr.Substring(0, 200) + "...";
                 }
                 returnMessage = returnMessage + eventStr + ": " + messageStr + " | ";
-                if (messageStr.Length > 3980) messageStr = messageStr.Substring(0, 3980);
+                if (returnMessage.Length > 3980) returnMessage = returnMessage.Substring(0, 3980);
             }
 
             // update result if it not a success
