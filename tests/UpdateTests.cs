@@ -56,11 +56,9 @@ namespace ApolloIMUpdate_Tests
             return Process.Start(start);
         }
 
-        private Process Run(string args, params string[] services)
+        private void Run(string args, params string[] services)
         {
-            Process run = Start(args, services);
-            Assert.True(run.WaitForExit(120000), "the hidden run did not end by itself");
-            return run;
+            Assert.True(Start(args, services).WaitForExit(120000), "the hidden run did not end by itself");
         }
 
         private string Log() { return File.ReadAllText(scratch + "/app\\ApolloIMUpdate.log"); }
