@@ -209,9 +209,14 @@ namespace ApolloIMUpdate_PELTEFEN
             }
             catch (Exception ex)
             {
-                // Any exception closes the app, even in visible mode.
-                Application.Exit();
-                this.Close();
+                // Any exception is logged as a failure; the app closes only when hidden.
+                Logging("WebServiceUpdate", ex.Message, false, false);
+                this.Text = "PELTEFEN - Update completed with ERRORS!";
+                if (showUI == false)
+                {
+                    Application.Exit();
+                    this.Close();
+                }
             }
         }
 
