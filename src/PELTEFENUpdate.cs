@@ -113,9 +113,9 @@ namespace ApolloIMUpdate_PELTEFEN
             LoggingCol(logLMISessionID.Item2);
 
             // check admin
-            var irs = Common.ranAsAdmin();
-            ranAsAdmin = irs.Item1;
-            LoggingCol(irs.Item2);
+            var checkAdmin = Common.ranAsAdmin();
+            ranAsAdmin = checkAdmin.Item1;
+            LoggingCol(checkAdmin.Item2);
 
             // get installer version
             InstallerVersion = Application.ProductVersion + " - IM PELTEFEN update";
@@ -129,9 +129,9 @@ namespace ApolloIMUpdate_PELTEFEN
             if (Config.Root != null)
             {
                 //  check version
-                var abc = Common.checkVersion(Application.ProductVersion, Config, QA);
-                releaseType = abc.Item1;
-                LoggingCol(abc.Item2);
+                var checkVersion = Common.checkVersion(Application.ProductVersion, Config, QA);
+                releaseType = checkVersion.Item1;
+                LoggingCol(checkVersion.Item2);
 
                 // get web reference
                 var gwr = Common.getWebReference(Config, releaseType);
@@ -139,7 +139,7 @@ namespace ApolloIMUpdate_PELTEFEN
                 LoggingCol(gwr.Item2);
 
                 // do software update or fix if application needs updating
-                if (!string.IsNullOrEmpty(abc.Item1))
+                if (!string.IsNullOrEmpty(checkVersion.Item1))
                 {
                     LoggingCol(Common.CreateRepPapfEncryptionFolder());
 
@@ -192,9 +192,9 @@ namespace ApolloIMUpdate_PELTEFEN
                 while (!updateSuccess && retryCount > 0)
                 {
                     // send webrequest
-                    var gwr = Common.IMKeyDeliverySuccess(NatCode, ClinSysID, InstallerVersion, returnMessage.Replace("'", "").Replace(Environment.NewLine, " | ") + " END.", Result, webReference);
-                    updateSuccess = gwr.Item1;
-                    LoggingCol(gwr.Item2);
+                    var delivery = Common.IMKeyDeliverySuccess(NatCode, ClinSysID, InstallerVersion, returnMessage.Replace("'", "").Replace(Environment.NewLine, " | ") + " END.", Result, webReference);
+                    updateSuccess = delivery.Item1;
+                    LoggingCol(delivery.Item2);
                     retryCount -= 1;
                     if (!updateSuccess && retryCount > 0) System.Threading.Thread.Sleep(30000);
                 }
