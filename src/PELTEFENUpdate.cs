@@ -45,10 +45,8 @@ namespace ApolloIMUpdate_PELTEFEN
         private void PELTEFENUpdate_Load(object sender, EventArgs e)
         {
             // parse command line args
-            string argsString = "";
             foreach (string arg in Environment.GetCommandLineArgs())
             {
-                argsString += arg;
                 // Arguments are matched by substring, ignoring case, so "/showUI" and "-SHOWUI"
                 // both count. The first match wins, so one argument sets at most one option.
                 if (arg.ToLower().Contains("showui"))
@@ -287,11 +285,7 @@ namespace ApolloIMUpdate_PELTEFEN
             // Entries are logged in collection order, from a list copy of the collection.
             foreach (Common.LoggingObj loggingObj in loggingCol.ToList())
             {
-                string eventStr = loggingObj.EventStr;
-                string messageStr = loggingObj.MessageStr;
-                bool success = loggingObj.Success;
-                bool returnToDash = loggingObj.ReturnToDash;
-                Logging(eventStr, messageStr, success, returnToDash);
+                Logging(loggingObj.EventStr, loggingObj.MessageStr, loggingObj.Success, loggingObj.ReturnToDash);
                 this.Refresh();
             }
         }
